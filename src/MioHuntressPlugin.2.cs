@@ -268,17 +268,6 @@ namespace MioHuntress
         /// </summary>
         static void HuntressBodyDefMioHuntressSkinAdded(SkinDef skinDef, GameObject bodyPrefab) => HuntressBodyDefMioHuntressSkinAddedEvent(Instance, new SkinAddedArgs(skinDef, bodyPrefab));
 		
-        class FieldException : Exception {
-            public FieldException(string message, Exception innerException) : base(message, innerException) { }
-        }
-
-        class ElementException : Exception {
-            public int Index { get; }
-            public ElementException(int index, string message) : base(message) {
-                Index = index;
-            }
-        }
-
         /// <summary>
         /// Returns the value unchanged so it can be used inline inside an initializer; the index
         /// tells which array element failed.
@@ -288,36 +277,6 @@ namespace MioHuntress
                 throw new ElementException(index, message);
             }
             return value;
-        }
-
-        /// <summary>
-        /// Also throws when the array is null; elementIndex must be non-negative, since a negative
-        /// index passes this check and fails on the indexer.
-        /// </summary>
-        static T ThrowIfOutOfBounds<T>(int index, string message, T[] array, int elementIndex) where T : class {
-            if (array == null || array.Length <= elementIndex) {
-                throw new ElementException(index, message);
-            }
-            return array[elementIndex];
-        }
-
-        static T ThrowIfNull<T>(int index, string message, T value) where T : class {
-            if (value == null) {
-                throw new ElementException(index, message);
-            }
-            return value;
-        }
-
-        /// <summary>
-        /// Wraps any failure with the name of the skin field being built, so the catch in
-        /// AddHuntressBodyDefMioHuntressSkin can report which field broke.
-        /// </summary>
-        static void TryCatchThrow(string message, Action action) {
-            try {
-                action?.Invoke();
-            } catch (Exception ex) {
-                throw new FieldException(message, ex);
-            }
         }
 
         /// <summary>
