@@ -22,10 +22,12 @@ namespace RoR2
         /// <summary>
         /// Puts the skin on a model made from rootObject, finding each part by its path under
         /// rootObject: materials, meshes, then activations, which spawn their prefab under the
-        /// object with the given local transform, or else set the object active or not.
+        /// object with the given local transform, or else set the object active or not. A skin
+        /// with no parameters, as the model's own are here, leaves the model as it is.
         /// </summary>
         public void Apply(GameObject model)
         {
+            if (!skinDefParams) return;
             T Part<T>(Component part) => model.transform.Find(Util.BuildPrefabTransformPath(rootObject.transform, part.transform, false, false)).GetComponent<T>();
 
             foreach (var rendererInfo in skinDefParams.rendererInfos) Part<Renderer>(rendererInfo.renderer).sharedMaterial = rendererInfo.defaultMaterial;

@@ -13,8 +13,10 @@ static class Game
 {
     public static void StartPlugin(bool withRiskOfOptions = true)
     {
-        // A new session looks up Risk of Options again.
+        // A new session looks up Risk of Options again and fills new skin slots, which the last
+        // session's MwSkinAdditions does not see.
         typeof(Options).GetField("_rooEnabled", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+        typeof(MioHuntressPlugin).GetField("skins", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, new RoR2.SkinDef[4]);
         Host.StartPlugin(withRiskOfOptions);
     }
 
