@@ -172,7 +172,8 @@ public static class Program
     private static void PrintHuntress(GameObject huntress)
     {
         var model = Host.Model(huntress).transform;
-        Console.WriteLine($"Spawned {huntress.name} in {model.GetComponent<ModelSkinController>().skins[model.GetComponent<ModelSkinController>().currentSkinIndex]}, portrait icon {huntress.GetComponent<CharacterBody>().portraitIcon}");
+        var skinController = model.GetComponent<ModelSkinController>();
+        Console.WriteLine($"Spawned {huntress.name} in {skinController.skins[skinController.currentSkinIndex]}, portrait icon {huntress.GetComponent<CharacterBody>().portraitIcon}");
         foreach (var bone in new[] { "upper_arm.l", "upper_arm.l/lower_arm.l", "upper_arm.l/lower_arm.l/hand.l", "upper_arm.r", "upper_arm.r/lower_arm.r", "upper_arm.r/lower_arm.r/hand.r" }
             .Select(path => model.Find("HuntressArmature/ROOT/base/stomach/chest/" + path)).Append(model.Find("HuntressArmature/ROOT/base/BowRoot/IKArmTarget.l")))
             Console.WriteLine($"  bone {bone.name}: scale {bone.localScale}, local position {bone.localPosition}");

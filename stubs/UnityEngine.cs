@@ -175,7 +175,6 @@ namespace UnityEngine
         public static void RunFrame(float deltaTime)
         {
             Time.deltaTime = deltaTime;
-            Time.time += deltaTime;
             var active = awake.Where(behaviour => behaviour.gameObject.activeInHierarchy).ToList();
             foreach (var behaviour in active.Where(behaviour => !behaviour.started))
             {
@@ -194,7 +193,6 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float time;
         public static float deltaTime;
     }
 
