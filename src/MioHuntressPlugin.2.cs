@@ -374,49 +374,49 @@ namespace MioHuntress
 							defaultMaterial = Assets.bowStringMat,
 							defaultShadowCastingMode = ShadowCastingMode.On,
 							ignoreOverlays = true,
-							renderer = ThrowIfNull(2, "There is no renderer with the name \"BowString\"", renderers.FirstOrDefault(r => r.name == "BowString"))
+							renderer = ThrowIfNull(3, "There is no renderer with the name \"BowString\"", renderers.FirstOrDefault(r => r.name == "BowString"))
 						},
 						new CharacterModel.RendererInfo {
 							defaultMaterial = Assets.arrowMat,
 							defaultShadowCastingMode = ShadowCastingMode.On,
 							ignoreOverlays = true,
-							renderer = ThrowIfNull(3, "There is no renderer with the name \"Quad 1\"", renderers.FirstOrDefault(r => r.name == "Quad 1"))
+							renderer = ThrowIfNull(4, "There is no renderer with the name \"Quad 1\"", renderers.FirstOrDefault(r => r.name == "Quad 1"))
 						},
 						new CharacterModel.RendererInfo {
 							defaultMaterial = Assets.arrowMat,
 							defaultShadowCastingMode = ShadowCastingMode.On,
 							ignoreOverlays = true,
-							renderer = ThrowIfNull(4, "There is no renderer with the name \"Quad 2\"", renderers.FirstOrDefault(r => r.name == "Quad 2"))
+							renderer = ThrowIfNull(5, "There is no renderer with the name \"Quad 2\"", renderers.FirstOrDefault(r => r.name == "Quad 2"))
 						},
 						new CharacterModel.RendererInfo {
 							defaultMaterial = Assets.arrowMat,
 							defaultShadowCastingMode = ShadowCastingMode.On,
 							ignoreOverlays = true,
-							renderer = ThrowIfNull(5, "There is no renderer with the name \"Quad Cluster 1\"", renderers.FirstOrDefault(r => r.name == "Quad Cluster 1"))
+							renderer = ThrowIfNull(6, "There is no renderer with the name \"Quad Cluster 1\"", renderers.FirstOrDefault(r => r.name == "Quad Cluster 1"))
 						},
 						new CharacterModel.RendererInfo {
 							defaultMaterial = Assets.arrowMat,
 							defaultShadowCastingMode = ShadowCastingMode.On,
 							ignoreOverlays = true,
-							renderer = ThrowIfNull(6, "There is no renderer with the name \"Quad Cluster 2\"", renderers.FirstOrDefault(r => r.name == "Quad Cluster 2"))
+							renderer = ThrowIfNull(7, "There is no renderer with the name \"Quad Cluster 2\"", renderers.FirstOrDefault(r => r.name == "Quad Cluster 2"))
 						},
 						new CharacterModel.RendererInfo {
 							defaultMaterial = Assets.arrowMat,
 							defaultShadowCastingMode = ShadowCastingMode.On,
 							ignoreOverlays = true,
-							renderer = ThrowIfNull(7, "There is no renderer with the name \"Quad Cluster 3\"", renderers.FirstOrDefault(r => r.name == "Quad Cluster 3"))
+							renderer = ThrowIfNull(8, "There is no renderer with the name \"Quad Cluster 3\"", renderers.FirstOrDefault(r => r.name == "Quad Cluster 3"))
 						},
 						new CharacterModel.RendererInfo {
 							defaultMaterial = Assets.arrowMat,
 							defaultShadowCastingMode = ShadowCastingMode.On,
 							ignoreOverlays = true,
-							renderer = ThrowIfNull(8, "There is no renderer with the name \"Quad Cluster 4\"", renderers.FirstOrDefault(r => r.name == "Quad Cluster 4"))
+							renderer = ThrowIfNull(9, "There is no renderer with the name \"Quad Cluster 4\"", renderers.FirstOrDefault(r => r.name == "Quad Cluster 4"))
 						},
 						new CharacterModel.RendererInfo {
 							defaultMaterial = Assets.arrowMat,
 							defaultShadowCastingMode = ShadowCastingMode.On,
 							ignoreOverlays = true,
-							renderer = ThrowIfNull(9, "There is no renderer with the name \"Quad Cluster 5\"", renderers.FirstOrDefault(r => r.name == "Quad Cluster 5"))
+							renderer = ThrowIfNull(10, "There is no renderer with the name \"Quad Cluster 5\"", renderers.FirstOrDefault(r => r.name == "Quad Cluster 5"))
 						},
 					}; });
 
