@@ -17,7 +17,7 @@ namespace MioHuntress
         {
             // === COMMON ===
             // Glasses
-            DisplayRuleGroup rrounded = new DisplayRuleGroup
+            DisplayRuleGroup critGlassesRules = new DisplayRuleGroup
             {
                 rules = new ItemDisplayRule[]
                 {
@@ -36,10 +36,10 @@ namespace MioHuntress
             };
             // The group overrides this item's display only for this skin; other skins keep their
             // own rules.
-            SkinIDRS.AddGroupOverride(skinDef, Addressables.LoadAssetAsync<ItemDef>(GameAssetPathsBetter.RoR2_Base_CritGlasses.CritGlasses_asset).WaitForCompletion(), rrounded);
+            SkinIDRS.AddGroupOverride(skinDef, Addressables.LoadAssetAsync<ItemDef>(GameAssetPathsBetter.RoR2_Base_CritGlasses.CritGlasses_asset).WaitForCompletion(), critGlassesRules);
 
             // Void Glasses
-            DisplayRuleGroup lglasses = new DisplayRuleGroup
+            DisplayRuleGroup critGlassesVoidRules = new DisplayRuleGroup
             {
                 rules = new ItemDisplayRule[]
                 {
@@ -55,10 +55,10 @@ namespace MioHuntress
                 }
             };
             // Same Head child as the glasses above, with its own offset and non-uniform scale.
-            SkinIDRS.AddGroupOverride(skinDef, Addressables.LoadAssetAsync<ItemDef>(GameAssetPathsBetter.RoR2_DLC1_CritGlassesVoid.CritGlassesVoid_asset).WaitForCompletion(), lglasses);
+            SkinIDRS.AddGroupOverride(skinDef, Addressables.LoadAssetAsync<ItemDef>(GameAssetPathsBetter.RoR2_DLC1_CritGlassesVoid.CritGlassesVoid_asset).WaitForCompletion(), critGlassesVoidRules);
 
             // Hoof
-            DisplayRuleGroup chongju = new DisplayRuleGroup
+            DisplayRuleGroup hoofRules = new DisplayRuleGroup
             {
                 rules = new ItemDisplayRule[]
                 {
@@ -80,10 +80,10 @@ namespace MioHuntress
                     }
                 }
             };
-            SkinIDRS.AddGroupOverride(skinDef, Addressables.LoadAssetAsync<ItemDef>(GameAssetPathsBetter.RoR2_Base_Hoof.Hoof_asset).WaitForCompletion(), chongju);
+            SkinIDRS.AddGroupOverride(skinDef, Addressables.LoadAssetAsync<ItemDef>(GameAssetPathsBetter.RoR2_Base_Hoof.Hoof_asset).WaitForCompletion(), hoofRules);
 
             // Lunar Sun
-            DisplayRuleGroup sunSwatch = new DisplayRuleGroup
+            DisplayRuleGroup lunarSunRules = new DisplayRuleGroup
             {
                 rules = new ItemDisplayRule[]
                 {
@@ -114,7 +114,7 @@ namespace MioHuntress
                     }
                 }
             };
-            SkinIDRS.AddGroupOverride(skinDef, Addressables.LoadAssetAsync<ItemDef>(GameAssetPathsBetter.RoR2_DLC1_LunarSun.LunarSun_asset).WaitForCompletion(), sunSwatch);
+            SkinIDRS.AddGroupOverride(skinDef, Addressables.LoadAssetAsync<ItemDef>(GameAssetPathsBetter.RoR2_DLC1_LunarSun.LunarSun_asset).WaitForCompletion(), lunarSunRules);
 
         }
     }

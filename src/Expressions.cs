@@ -129,10 +129,10 @@ namespace MioHuntress
 
         private static bool IsLowHealth(ExpressionController expressionController)
         {
-            var characterbody = expressionController.characterBody;
+            var characterBody = expressionController.characterBody;
             // Exactly 0.25 counts as low health, while ExpressionOnHit needs more than 0.25, so
             // the two never both apply at the same fraction.
-            if (characterbody == null || characterbody.healthComponent == null || characterbody.healthComponent.combinedHealthFraction > 0.25f) return false;
+            if (characterBody == null || characterBody.healthComponent == null || characterBody.healthComponent.combinedHealthFraction > 0.25f) return false;
             return true;
         }
     }

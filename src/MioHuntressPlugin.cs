@@ -187,7 +187,7 @@ namespace MioHuntress
         /// </summary>
         private static SkinDef CreateHuntressBodyDefMioHuntressSkin(GameObject mdl, ModelSkinController skinController)
         {
-            Func<string, string> surr = name => $"There is no renderer with the name \"{name}\"";
+            Func<string, string> noRendererMessage = name => $"There is no renderer with the name \"{name}\"";
 
             // This includes inactive children. The lookups below take the first renderer that has
             // a given name.
@@ -237,7 +237,7 @@ namespace MioHuntress
                         defaultMaterial = assetBundle.LoadAsset<Material>("Assets/Skins/MioHuntress2.0/matMio.mat"),
                         defaultShadowCastingMode = ShadowCastingMode.On,
                         ignoreOverlays = false,
-                        renderer = Helpers.ThrowIfNull(0, surr("HuntressMesh"), renderers.FirstOrDefault(r => r.name == "HuntressMesh")),
+                        renderer = Helpers.ThrowIfNull(0, noRendererMessage("HuntressMesh"), renderers.FirstOrDefault(r => r.name == "HuntressMesh")),
                         hideOnDeath = false,
                         ignoresMaterialOverrides = false
                     },
@@ -246,7 +246,7 @@ namespace MioHuntress
                         defaultMaterial = assetBundle.LoadAsset<Material>("Assets/Skins/MioHuntress2.0/matMioBow.mat"),
                         defaultShadowCastingMode = ShadowCastingMode.On,
                         ignoreOverlays = true,
-                        renderer = Helpers.ThrowIfNull(1, surr("BowMesh"), renderers.FirstOrDefault(r => r.name == "BowMesh")),
+                        renderer = Helpers.ThrowIfNull(1, noRendererMessage("BowMesh"), renderers.FirstOrDefault(r => r.name == "BowMesh")),
                         hideOnDeath = false,
                         ignoresMaterialOverrides = true
                     },
@@ -255,7 +255,7 @@ namespace MioHuntress
                         defaultMaterial = null,
                         defaultShadowCastingMode = ShadowCastingMode.Off,
                         ignoreOverlays = true,
-                        renderer = Helpers.ThrowIfNull(2, surr("HuntressScarfMesh"), renderers.FirstOrDefault(r => r.name == "HuntressScarfMesh")),
+                        renderer = Helpers.ThrowIfNull(2, noRendererMessage("HuntressScarfMesh"), renderers.FirstOrDefault(r => r.name == "HuntressScarfMesh")),
                         hideOnDeath = false,
                         ignoresMaterialOverrides = false
                     },
@@ -264,7 +264,7 @@ namespace MioHuntress
                         defaultMaterial = assetBundle.LoadAsset<Material>("Assets/Skins/MioHuntress2.0/matInvisible.mat"),
                         defaultShadowCastingMode = ShadowCastingMode.Off,
                         ignoreOverlays = true,
-                        renderer = Helpers.ThrowIfNull(3, surr("Quad 1"), renderers.FirstOrDefault(r => r.name == "Quad 1")),
+                        renderer = Helpers.ThrowIfNull(3, noRendererMessage("Quad 1"), renderers.FirstOrDefault(r => r.name == "Quad 1")),
                         hideOnDeath = false,
                         ignoresMaterialOverrides = false
                     },
@@ -273,7 +273,7 @@ namespace MioHuntress
                         defaultMaterial = assetBundle.LoadAsset<Material>("Assets/Skins/MioHuntress2.0/matInvisible.mat"),
                         defaultShadowCastingMode = ShadowCastingMode.Off,
                         ignoreOverlays = true,
-                        renderer = Helpers.ThrowIfNull(4, surr("Quad 2"), renderers.FirstOrDefault(r => r.name == "Quad 2")),
+                        renderer = Helpers.ThrowIfNull(4, noRendererMessage("Quad 2"), renderers.FirstOrDefault(r => r.name == "Quad 2")),
                         hideOnDeath = false,
                         ignoresMaterialOverrides = false
                     },
@@ -282,7 +282,7 @@ namespace MioHuntress
                         defaultMaterial = assetBundle.LoadAsset<Material>("Assets/Skins/MioHuntress2.0/matInvisible.mat"),
                         defaultShadowCastingMode = ShadowCastingMode.Off,
                         ignoreOverlays = true,
-                        renderer = Helpers.ThrowIfNull(5, surr("Quad Cluster 1"), renderers.FirstOrDefault(r => r.name == "Quad Cluster 1")),
+                        renderer = Helpers.ThrowIfNull(5, noRendererMessage("Quad Cluster 1"), renderers.FirstOrDefault(r => r.name == "Quad Cluster 1")),
                         hideOnDeath = false,
                         ignoresMaterialOverrides = false
                     },
@@ -291,7 +291,7 @@ namespace MioHuntress
                         defaultMaterial = assetBundle.LoadAsset<Material>("Assets/Skins/MioHuntress2.0/matInvisible.mat"),
                         defaultShadowCastingMode = ShadowCastingMode.Off,
                         ignoreOverlays = true,
-                        renderer = Helpers.ThrowIfNull(6, surr("Quad Cluster 2"), renderers.FirstOrDefault(r => r.name == "Quad Cluster 2")),
+                        renderer = Helpers.ThrowIfNull(6, noRendererMessage("Quad Cluster 2"), renderers.FirstOrDefault(r => r.name == "Quad Cluster 2")),
                         hideOnDeath = false,
                         ignoresMaterialOverrides = false
                     },
@@ -300,7 +300,7 @@ namespace MioHuntress
                         defaultMaterial = assetBundle.LoadAsset<Material>("Assets/Skins/MioHuntress2.0/matInvisible.mat"),
                         defaultShadowCastingMode = ShadowCastingMode.Off,
                         ignoreOverlays = true,
-                        renderer = Helpers.ThrowIfNull(7, surr("Quad Cluster 3"), renderers.FirstOrDefault(r => r.name == "Quad Cluster 3")),
+                        renderer = Helpers.ThrowIfNull(7, noRendererMessage("Quad Cluster 3"), renderers.FirstOrDefault(r => r.name == "Quad Cluster 3")),
                         hideOnDeath = false,
                         ignoresMaterialOverrides = false
                     },
@@ -309,7 +309,7 @@ namespace MioHuntress
                         defaultMaterial = assetBundle.LoadAsset<Material>("Assets/Skins/MioHuntress2.0/matInvisible.mat"),
                         defaultShadowCastingMode = ShadowCastingMode.Off,
                         ignoreOverlays = true,
-                        renderer = Helpers.ThrowIfNull(8, surr("Quad Cluster 4"), renderers.FirstOrDefault(r => r.name == "Quad Cluster 4")),
+                        renderer = Helpers.ThrowIfNull(8, noRendererMessage("Quad Cluster 4"), renderers.FirstOrDefault(r => r.name == "Quad Cluster 4")),
                         hideOnDeath = false,
                         ignoresMaterialOverrides = false
                     },
@@ -318,7 +318,7 @@ namespace MioHuntress
                         defaultMaterial = assetBundle.LoadAsset<Material>("Assets/Skins/MioHuntress2.0/matInvisible.mat"),
                         defaultShadowCastingMode = ShadowCastingMode.Off,
                         ignoreOverlays = true,
-                        renderer = Helpers.ThrowIfNull(9, surr("Quad Cluster 5"), renderers.FirstOrDefault(r => r.name == "Quad Cluster 5")),
+                        renderer = Helpers.ThrowIfNull(9, noRendererMessage("Quad Cluster 5"), renderers.FirstOrDefault(r => r.name == "Quad Cluster 5")),
                         hideOnDeath = false,
                         ignoresMaterialOverrides = false
                     },
@@ -327,7 +327,7 @@ namespace MioHuntress
                         defaultMaterial = assetBundle.LoadAsset<Material>("Assets/Skins/MioHuntress2.0/matMioHuntressBowString.mat"),
                         defaultShadowCastingMode = ShadowCastingMode.Off,
                         ignoreOverlays = true,
-                        renderer = Helpers.ThrowIfNull(10, surr("BowString"), renderers.FirstOrDefault(r => r.name == "BowString")),
+                        renderer = Helpers.ThrowIfNull(10, noRendererMessage("BowString"), renderers.FirstOrDefault(r => r.name == "BowString")),
                         hideOnDeath = false,
                         ignoresMaterialOverrides = false
                     },
@@ -336,7 +336,7 @@ namespace MioHuntress
                         defaultMaterial = assetBundle.LoadAsset<Material>("Assets/Skins/MioHuntress2.0/matMioHuntressCharged.mat"),
                         defaultShadowCastingMode = ShadowCastingMode.Off,
                         ignoreOverlays = true,
-                        renderer = Helpers.ThrowIfNull(11, surr("Flash"), renderers.FirstOrDefault(r => r.name == "Flash")),
+                        renderer = Helpers.ThrowIfNull(11, noRendererMessage("Flash"), renderers.FirstOrDefault(r => r.name == "Flash")),
                         hideOnDeath = false,
                         ignoresMaterialOverrides = false
                     }
@@ -350,12 +350,12 @@ namespace MioHuntress
                     new SkinDefParams.MeshReplacement
                     {
                         mesh = assetBundle.LoadAsset<Mesh>(@"Assets\SkinMods\MioHuntress\Meshes\Body.mesh"),
-                        renderer = Helpers.ThrowIfNull(0, surr("HuntressMesh"), renderers.FirstOrDefault(r => r.name == "HuntressMesh"))
+                        renderer = Helpers.ThrowIfNull(0, noRendererMessage("HuntressMesh"), renderers.FirstOrDefault(r => r.name == "HuntressMesh"))
                     },
                     new SkinDefParams.MeshReplacement
                     {
                         mesh = assetBundle.LoadAsset<Mesh>(@"Assets\SkinMods\MioHuntress\Meshes\JuniperBowMesh.mesh"),
-                        renderer = Helpers.ThrowIfNull(1, surr("BowMesh"), renderers.FirstOrDefault(r => r.name == "BowMesh"))
+                        renderer = Helpers.ThrowIfNull(1, noRendererMessage("BowMesh"), renderers.FirstOrDefault(r => r.name == "BowMesh"))
                     }
                 };
             });
@@ -597,11 +597,11 @@ namespace MioHuntress
             {
                 // An ElementException inside the FieldException also gives the position of the
                 // failing entry within that field.
-                if (e.InnerException is ElementException e2)
+                if (e.InnerException is ElementException elementException)
                 {
                     InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{bodyName}\"");
-                    InstanceLogger.LogWarning($"Field causing issue: {e.Message}, element: {e2.Index}");
-                    InstanceLogger.LogWarning($"{e2.Message}");
+                    InstanceLogger.LogWarning($"Field causing issue: {e.Message}, element: {elementException.Index}");
+                    InstanceLogger.LogWarning($"{elementException.Message}");
                     InstanceLogger.LogError(e.InnerException);
                 }
                 else
@@ -649,11 +649,11 @@ namespace MioHuntress
             }
             catch (FieldException e)
             {
-                if (e.InnerException is ElementException e2)
+                if (e.InnerException is ElementException elementException)
                 {
                     InstanceLogger.LogWarning($"Failed to add \"{skinName}\" lobby skin to \"{bodyName}\"");
-                    InstanceLogger.LogWarning($"Field causing issue: {e.Message}, element: {e2.Index}");
-                    InstanceLogger.LogWarning($"{e2.Message}");
+                    InstanceLogger.LogWarning($"Field causing issue: {e.Message}, element: {elementException.Index}");
+                    InstanceLogger.LogWarning($"{elementException.Message}");
                     InstanceLogger.LogError(e.InnerException);
                 }
                 else
@@ -688,7 +688,7 @@ namespace MioHuntress
         /// </summary>
         private static SkinDef CreateHuntressBodyDefMioHuntressAltSkin(GameObject mdl, ModelSkinController skinController)
         {
-            Func<string, string> surr = name => $"There is no renderer with the name \"{name}\"";
+            Func<string, string> noRendererMessage = name => $"There is no renderer with the name \"{name}\"";
 
             var renderers = mdl.GetComponentsInChildren<Renderer>(true);
             var lights = mdl.GetComponentsInChildren<Light>(true);
@@ -731,7 +731,7 @@ namespace MioHuntress
                         defaultMaterial = assetBundle.LoadAsset<Material>("Assets/Skins/MioHuntress2.0/matMioAlt.mat"),
                         defaultShadowCastingMode = ShadowCastingMode.On,
                         ignoreOverlays = false,
-                        renderer = Helpers.ThrowIfNull(0, surr("HuntressMesh"), renderers.FirstOrDefault(r => r.name == "HuntressMesh")),
+                        renderer = Helpers.ThrowIfNull(0, noRendererMessage("HuntressMesh"), renderers.FirstOrDefault(r => r.name == "HuntressMesh")),
                         hideOnDeath = false,
                         ignoresMaterialOverrides = false
                     },
@@ -740,7 +740,7 @@ namespace MioHuntress
                         defaultMaterial = assetBundle.LoadAsset<Material>("Assets/Skins/MioHuntress2.0/matMioBow.mat"),
                         defaultShadowCastingMode = ShadowCastingMode.On,
                         ignoreOverlays = true,
-                        renderer = Helpers.ThrowIfNull(1, surr("BowMesh"), renderers.FirstOrDefault(r => r.name == "BowMesh")),
+                        renderer = Helpers.ThrowIfNull(1, noRendererMessage("BowMesh"), renderers.FirstOrDefault(r => r.name == "BowMesh")),
                         hideOnDeath = false,
                         ignoresMaterialOverrides = true
                     },
@@ -749,7 +749,7 @@ namespace MioHuntress
                         defaultMaterial = null,
                         defaultShadowCastingMode = ShadowCastingMode.Off,
                         ignoreOverlays = true,
-                        renderer = Helpers.ThrowIfNull(2, surr("HuntressScarfMesh"), renderers.FirstOrDefault(r => r.name == "HuntressScarfMesh")),
+                        renderer = Helpers.ThrowIfNull(2, noRendererMessage("HuntressScarfMesh"), renderers.FirstOrDefault(r => r.name == "HuntressScarfMesh")),
                         hideOnDeath = false,
                         ignoresMaterialOverrides = false
                     },
@@ -758,7 +758,7 @@ namespace MioHuntress
                         defaultMaterial = assetBundle.LoadAsset<Material>("Assets/Skins/MioHuntress2.0/matInvisible.mat"),
                         defaultShadowCastingMode = ShadowCastingMode.Off,
                         ignoreOverlays = true,
-                        renderer = Helpers.ThrowIfNull(3, surr("Quad 1"), renderers.FirstOrDefault(r => r.name == "Quad 1")),
+                        renderer = Helpers.ThrowIfNull(3, noRendererMessage("Quad 1"), renderers.FirstOrDefault(r => r.name == "Quad 1")),
                         hideOnDeath = false,
                         ignoresMaterialOverrides = false
                     },
@@ -767,7 +767,7 @@ namespace MioHuntress
                         defaultMaterial = assetBundle.LoadAsset<Material>("Assets/Skins/MioHuntress2.0/matInvisible.mat"),
                         defaultShadowCastingMode = ShadowCastingMode.Off,
                         ignoreOverlays = true,
-                        renderer = Helpers.ThrowIfNull(4, surr("Quad 2"), renderers.FirstOrDefault(r => r.name == "Quad 2")),
+                        renderer = Helpers.ThrowIfNull(4, noRendererMessage("Quad 2"), renderers.FirstOrDefault(r => r.name == "Quad 2")),
                         hideOnDeath = false,
                         ignoresMaterialOverrides = false
                     },
@@ -776,7 +776,7 @@ namespace MioHuntress
                         defaultMaterial = assetBundle.LoadAsset<Material>("Assets/Skins/MioHuntress2.0/matInvisible.mat"),
                         defaultShadowCastingMode = ShadowCastingMode.Off,
                         ignoreOverlays = true,
-                        renderer = Helpers.ThrowIfNull(5, surr("Quad Cluster 1"), renderers.FirstOrDefault(r => r.name == "Quad Cluster 1")),
+                        renderer = Helpers.ThrowIfNull(5, noRendererMessage("Quad Cluster 1"), renderers.FirstOrDefault(r => r.name == "Quad Cluster 1")),
                         hideOnDeath = false,
                         ignoresMaterialOverrides = false
                     },
@@ -785,7 +785,7 @@ namespace MioHuntress
                         defaultMaterial = assetBundle.LoadAsset<Material>("Assets/Skins/MioHuntress2.0/matInvisible.mat"),
                         defaultShadowCastingMode = ShadowCastingMode.Off,
                         ignoreOverlays = true,
-                        renderer = Helpers.ThrowIfNull(6, surr("Quad Cluster 2"), renderers.FirstOrDefault(r => r.name == "Quad Cluster 2")),
+                        renderer = Helpers.ThrowIfNull(6, noRendererMessage("Quad Cluster 2"), renderers.FirstOrDefault(r => r.name == "Quad Cluster 2")),
                         hideOnDeath = false,
                         ignoresMaterialOverrides = false
                     },
@@ -794,7 +794,7 @@ namespace MioHuntress
                         defaultMaterial = assetBundle.LoadAsset<Material>("Assets/Skins/MioHuntress2.0/matInvisible.mat"),
                         defaultShadowCastingMode = ShadowCastingMode.Off,
                         ignoreOverlays = true,
-                        renderer = Helpers.ThrowIfNull(7, surr("Quad Cluster 3"), renderers.FirstOrDefault(r => r.name == "Quad Cluster 3")),
+                        renderer = Helpers.ThrowIfNull(7, noRendererMessage("Quad Cluster 3"), renderers.FirstOrDefault(r => r.name == "Quad Cluster 3")),
                         hideOnDeath = false,
                         ignoresMaterialOverrides = false
                     },
@@ -803,7 +803,7 @@ namespace MioHuntress
                         defaultMaterial = assetBundle.LoadAsset<Material>("Assets/Skins/MioHuntress2.0/matInvisible.mat"),
                         defaultShadowCastingMode = ShadowCastingMode.Off,
                         ignoreOverlays = true,
-                        renderer = Helpers.ThrowIfNull(8, surr("Quad Cluster 4"), renderers.FirstOrDefault(r => r.name == "Quad Cluster 4")),
+                        renderer = Helpers.ThrowIfNull(8, noRendererMessage("Quad Cluster 4"), renderers.FirstOrDefault(r => r.name == "Quad Cluster 4")),
                         hideOnDeath = false,
                         ignoresMaterialOverrides = false
                     },
@@ -812,7 +812,7 @@ namespace MioHuntress
                         defaultMaterial = assetBundle.LoadAsset<Material>("Assets/Skins/MioHuntress2.0/matInvisible.mat"),
                         defaultShadowCastingMode = ShadowCastingMode.Off,
                         ignoreOverlays = true,
-                        renderer = Helpers.ThrowIfNull(9, surr("Quad Cluster 5"), renderers.FirstOrDefault(r => r.name == "Quad Cluster 5")),
+                        renderer = Helpers.ThrowIfNull(9, noRendererMessage("Quad Cluster 5"), renderers.FirstOrDefault(r => r.name == "Quad Cluster 5")),
                         hideOnDeath = false,
                         ignoresMaterialOverrides = false
                     },
@@ -821,7 +821,7 @@ namespace MioHuntress
                         defaultMaterial = assetBundle.LoadAsset<Material>("Assets/Skins/MioHuntress2.0/matMioHuntressBowString.mat"),
                         defaultShadowCastingMode = ShadowCastingMode.Off,
                         ignoreOverlays = true,
-                        renderer = Helpers.ThrowIfNull(10, surr("BowString"), renderers.FirstOrDefault(r => r.name == "BowString")),
+                        renderer = Helpers.ThrowIfNull(10, noRendererMessage("BowString"), renderers.FirstOrDefault(r => r.name == "BowString")),
                         hideOnDeath = false,
                         ignoresMaterialOverrides = false
                     },
@@ -830,7 +830,7 @@ namespace MioHuntress
                         defaultMaterial = assetBundle.LoadAsset<Material>("Assets/Skins/MioHuntress2.0/matMioHuntressCharged.mat"),
                         defaultShadowCastingMode = ShadowCastingMode.Off,
                         ignoreOverlays = true,
-                        renderer = Helpers.ThrowIfNull(11, surr("Flash"), renderers.FirstOrDefault(r => r.name == "Flash")),
+                        renderer = Helpers.ThrowIfNull(11, noRendererMessage("Flash"), renderers.FirstOrDefault(r => r.name == "Flash")),
                         hideOnDeath = false,
                         ignoresMaterialOverrides = false
                     }
@@ -844,12 +844,12 @@ namespace MioHuntress
                     new SkinDefParams.MeshReplacement
                     {
                         mesh = assetBundle.LoadAsset<Mesh>(@"Assets\SkinMods\MioHuntress\Meshes\Body.mesh"),
-                        renderer = Helpers.ThrowIfNull(0, surr("HuntressMesh"), renderers.FirstOrDefault(r => r.name == "HuntressMesh"))
+                        renderer = Helpers.ThrowIfNull(0, noRendererMessage("HuntressMesh"), renderers.FirstOrDefault(r => r.name == "HuntressMesh"))
                     },
                     new SkinDefParams.MeshReplacement
                     {
                         mesh = assetBundle.LoadAsset<Mesh>(@"Assets\SkinMods\MioHuntress\Meshes\JuniperBowMesh.mesh"),
-                        renderer = Helpers.ThrowIfNull(1, surr("BowMesh"), renderers.FirstOrDefault(r => r.name == "BowMesh"))
+                        renderer = Helpers.ThrowIfNull(1, noRendererMessage("BowMesh"), renderers.FirstOrDefault(r => r.name == "BowMesh"))
                     }
                 };
             });
@@ -1053,11 +1053,11 @@ namespace MioHuntress
             }
             catch (FieldException e)
             {
-                if (e.InnerException is ElementException e2)
+                if (e.InnerException is ElementException elementException)
                 {
                     InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{bodyName}\"");
-                    InstanceLogger.LogWarning($"Field causing issue: {e.Message}, element: {e2.Index}");
-                    InstanceLogger.LogWarning($"{e2.Message}");
+                    InstanceLogger.LogWarning($"Field causing issue: {e.Message}, element: {elementException.Index}");
+                    InstanceLogger.LogWarning($"{elementException.Message}");
                     InstanceLogger.LogError(e.InnerException);
                 }
                 else
@@ -1099,11 +1099,11 @@ namespace MioHuntress
             }
             catch (FieldException e)
             {
-                if (e.InnerException is ElementException e2)
+                if (e.InnerException is ElementException elementException)
                 {
                     InstanceLogger.LogWarning($"Failed to add \"{skinName}\" lobby skin to \"{bodyName}\"");
-                    InstanceLogger.LogWarning($"Field causing issue: {e.Message}, element: {e2.Index}");
-                    InstanceLogger.LogWarning($"{e2.Message}");
+                    InstanceLogger.LogWarning($"Field causing issue: {e.Message}, element: {elementException.Index}");
+                    InstanceLogger.LogWarning($"{elementException.Message}");
                     InstanceLogger.LogError(e.InnerException);
                 }
                 else
