@@ -311,7 +311,6 @@ namespace MioHuntress
 				}
 
 				Renderer[] renderers = mdl.GetComponentsInChildren<Renderer>(true);
-				Light[] lights = mdl.GetComponentsInChildren<Light>(true);
 				
 				SkinDef skin = ScriptableObject.CreateInstance<SkinDef>();
 				SkinDefParams skinParams = ScriptableObject.CreateInstance<SkinDefParams>();

@@ -192,7 +192,6 @@ namespace MioHuntress
             // This includes inactive children. The lookups below take the first renderer that has
             // a given name.
             var renderers = mdl.GetComponentsInChildren<Renderer>(true);
-            var lights = mdl.GetComponentsInChildren<Light>(true);
 
             SkinDef skin = ScriptableObject.CreateInstance<SkinDef>();
             SkinDefParams skinParams = ScriptableObject.CreateInstance<SkinDefParams>();
@@ -601,7 +600,7 @@ namespace MioHuntress
                 {
                     InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{bodyName}\"");
                     InstanceLogger.LogWarning($"Field causing issue: {e.Message}, element: {elementException.Index}");
-                    InstanceLogger.LogWarning($"{elementException.Message}");
+                    InstanceLogger.LogWarning(elementException.Message);
                     InstanceLogger.LogError(e.InnerException);
                 }
                 else
@@ -653,7 +652,7 @@ namespace MioHuntress
                 {
                     InstanceLogger.LogWarning($"Failed to add \"{skinName}\" lobby skin to \"{bodyName}\"");
                     InstanceLogger.LogWarning($"Field causing issue: {e.Message}, element: {elementException.Index}");
-                    InstanceLogger.LogWarning($"{elementException.Message}");
+                    InstanceLogger.LogWarning(elementException.Message);
                     InstanceLogger.LogError(e.InnerException);
                 }
                 else
@@ -691,7 +690,6 @@ namespace MioHuntress
             Func<string, string> noRendererMessage = name => $"There is no renderer with the name \"{name}\"";
 
             var renderers = mdl.GetComponentsInChildren<Renderer>(true);
-            var lights = mdl.GetComponentsInChildren<Light>(true);
 
             SkinDef skin = ScriptableObject.CreateInstance<SkinDef>();
             SkinDefParams skinParams = ScriptableObject.CreateInstance<SkinDefParams>();
@@ -1057,7 +1055,7 @@ namespace MioHuntress
                 {
                     InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{bodyName}\"");
                     InstanceLogger.LogWarning($"Field causing issue: {e.Message}, element: {elementException.Index}");
-                    InstanceLogger.LogWarning($"{elementException.Message}");
+                    InstanceLogger.LogWarning(elementException.Message);
                     InstanceLogger.LogError(e.InnerException);
                 }
                 else
@@ -1103,7 +1101,7 @@ namespace MioHuntress
                 {
                     InstanceLogger.LogWarning($"Failed to add \"{skinName}\" lobby skin to \"{bodyName}\"");
                     InstanceLogger.LogWarning($"Field causing issue: {e.Message}, element: {elementException.Index}");
-                    InstanceLogger.LogWarning($"{elementException.Message}");
+                    InstanceLogger.LogWarning(elementException.Message);
                     InstanceLogger.LogError(e.InnerException);
                 }
                 else

@@ -63,7 +63,6 @@ namespace MioHuntress
         private static void RoOInit()
         {
             // Voice Volume
-            var item = mioVoiceVolume;
             // Steps of 0.01 over 0 to 2, so each step moves the RTPC by 0.5.
             var option = new StepSliderConfig()
             {
@@ -71,7 +70,7 @@ namespace MioHuntress
                 max = 2,
                 increment = 0.01f
             };
-            ModSettingsManager.AddOption(new StepSliderOption(item, option));
+            ModSettingsManager.AddOption(new StepSliderOption(mioVoiceVolume, option));
 
             ModSettingsManager.SetModDescription("Config options relating to the Mio Huntress skin mod.");
 

@@ -229,8 +229,6 @@ namespace UnityEngine
         public Vector3 GetPosition(int index) => positions[index];
     }
 
-    public class Light : Component { }
-
     public class Material : Object
     {
         public Shader shader;
