@@ -14,12 +14,12 @@ namespace MioHuntress
             // 0.71.
             eventSub.options.boneTransformations = new BoneTransformation[]
             {
-                new BoneTransformation("HuntressArmature/ROOT/base/stomach/chest/upper_arm.l", new Vector3(1f,0.71f,1f), new Vector3(0, 0, 0)),
-                new BoneTransformation("HuntressArmature/ROOT/base/stomach/chest/upper_arm.l/lower_arm.l", new Vector3(1f,1.43f,1f), new Vector3(0, 0, 0)),
-                new BoneTransformation("HuntressArmature/ROOT/base/stomach/chest/upper_arm.l/lower_arm.l/hand.l", Vector3.one * 0.71f, new Vector3(0, 0, 0)),
-                new BoneTransformation("HuntressArmature/ROOT/base/stomach/chest/upper_arm.r", new Vector3(1f,0.71f,1f), new Vector3(0, 0, 0)),
-                new BoneTransformation("HuntressArmature/ROOT/base/stomach/chest/upper_arm.r/lower_arm.r", new Vector3(1f,1.43f,1f), new Vector3(0, 0, 0)),
-                new BoneTransformation("HuntressArmature/ROOT/base/stomach/chest/upper_arm.r/lower_arm.r/hand.r", Vector3.one * 0.71f, new Vector3(0, 0, 0)),
+                new BoneTransformation("HuntressArmature/ROOT/base/stomach/chest/upper_arm.l", new Vector3(1f,0.71f,1f), Vector3.zero),
+                new BoneTransformation("HuntressArmature/ROOT/base/stomach/chest/upper_arm.l/lower_arm.l", new Vector3(1f,1.43f,1f), Vector3.zero),
+                new BoneTransformation("HuntressArmature/ROOT/base/stomach/chest/upper_arm.l/lower_arm.l/hand.l", Vector3.one * 0.71f, Vector3.zero),
+                new BoneTransformation("HuntressArmature/ROOT/base/stomach/chest/upper_arm.r", new Vector3(1f,0.71f,1f), Vector3.zero),
+                new BoneTransformation("HuntressArmature/ROOT/base/stomach/chest/upper_arm.r/lower_arm.r", new Vector3(1f,1.43f,1f), Vector3.zero),
+                new BoneTransformation("HuntressArmature/ROOT/base/stomach/chest/upper_arm.r/lower_arm.r/hand.r", Vector3.one * 0.71f, Vector3.zero),
 
                 new BoneTransformation("HuntressArmature/ROOT/base/BowRoot/IKArmTarget.l", Vector3.one, new Vector3(0.1f, -0.04f, 0.01f))
             };

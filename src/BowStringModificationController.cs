@@ -23,7 +23,7 @@ namespace MioHuntress
 
             if (TryGetComponent(out LineRenderer inner))
             {
-                inner.startWidth = 0.3F;
+                inner.startWidth = 0.3f;
                 inner.endWidth = 0.3f;
             }
 

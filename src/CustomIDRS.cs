@@ -29,7 +29,7 @@ namespace MioHuntress
                         followerPrefab = Addressables.LoadAssetAsync<GameObject>(GameAssetPathsBetter.RoR2_Base_CritGlasses.DisplayGlasses_prefab).WaitForCompletion(),
                         childName = "Head",
                         localPos = new Vector3(2E-05f, 0.1525f, 0.05202f),
-                        localAngles = new Vector3(352.4553f, 359.893F, 0.09502f),
+                        localAngles = new Vector3(352.4553f, 359.893f, 0.09502f),
                         localScale = new Vector3(0.17955f, 0.18537f, 0.18537f)
                     }
                 }
@@ -95,7 +95,7 @@ namespace MioHuntress
                         followerPrefab = Addressables.LoadAssetAsync<GameObject>(GameAssetPathsBetter.RoR2_DLC1_LunarSun.DisplaySunHead_prefab).WaitForCompletion(),
                         childName = "Head",
                         localPos = new Vector3(-0.01795f, 0.15196f, 0.0058f),
-                        localAngles = new Vector3(0f, 0f, 0f),
+                        localAngles = Vector3.zero,
                         localScale = new Vector3(0.76757f, 0.76757f, 0.76757f)
                     },
                     new ItemDisplayRule

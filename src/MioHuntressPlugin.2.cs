@@ -325,7 +325,7 @@ namespace MioHuntress
 
 				// Base Skins
 				TryCatchThrow("Base Skins", () => { skin.baseSkins = new SkinDef[] {
-					ThrowIfOutOfBounds(0, $"Index {2} is out of bounds of skins array", skinController.skins, 2)
+					ThrowIfOutOfBounds(0, "Index 2 is out of bounds of skins array", skinController.skins, 2)
 				}; });
 
 				// Unlockable Name
@@ -341,7 +341,7 @@ namespace MioHuntress
 						spawnPrefabOnModelObject = true,
 						localPosition = new Vector3(0.03524f, 0.00021f, 0.03273f),
 						localRotation = new Vector3(-103.536f, -28.66101f, 29.29401f),
-						localScale = new Vector3(1, 1, 1),
+						localScale = Vector3.one,
 						prefab = assetBundle.LoadAsset<GameObject>("Assets/Skins/MioHuntress/Assets/NeckSymbol.prefab")
 					}
 				}; });

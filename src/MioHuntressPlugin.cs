@@ -505,7 +505,7 @@ namespace MioHuntress
                         spawnPrefabOnModelObject = true,
                         localPosition = new Vector3(-0.05f, -0.1f, -0.05f),
                         localRotation = new Vector3(270.0f, 270.0f, 0.0f),
-                        localScale = new Vector3(1f, 1f, 1f),
+                        localScale = Vector3.one,
                         prefab = assetBundle.LoadAsset<GameObject>("Assets/Skins/MioHuntress2.0/Prefabs/BowInsert.prefab").ClonePrefab(),
                     }
                 };
@@ -975,7 +975,7 @@ namespace MioHuntress
                         spawnPrefabOnModelObject = true,
                         localPosition = new Vector3(-0.05f, -0.1f, -0.05f),
                         localRotation = new Vector3(270.0f, 270.0f, 0.0f),
-                        localScale = new Vector3(1f, 1f, 1f),
+                        localScale = Vector3.one,
                         prefab = assetBundle.LoadAsset<GameObject>("Assets/Skins/MioHuntress2.0/Prefabs/BowInsert.prefab").ClonePrefab(),
                     }
                 };
