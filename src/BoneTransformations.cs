@@ -1,7 +1,5 @@
 using MwSkinAdditions;
-using RoR2;
 using UnityEngine;
-using UnityEngine.AddressableAssets;
 
 namespace MioHuntress
 {

@@ -1,7 +1,6 @@
 using R2API;
 using RoR2;
 using RoR2BepInExPack;
-using System;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 
@@ -15,7 +14,6 @@ namespace MioHuntress
         /// </summary>
         public static void Init(SkinDef skinDef)
         {
-            // === COMMON ===
             // Glasses
             DisplayRuleGroup critGlassesRules = new DisplayRuleGroup
             {

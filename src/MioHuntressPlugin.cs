@@ -1,6 +1,4 @@
 using BepInEx;
-using MioHuntress;
-using MonoMod.RuntimeDetour;
 using MonoMod.RuntimeDetour.HookGen;
 using MwSkinAdditions;
 using RoR2;
@@ -11,7 +9,6 @@ using System.Linq;
 using System.Reflection;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
-using UnityEngine.Events;
 using UnityEngine.Rendering;
 
 namespace MioHuntress

@@ -3,7 +3,6 @@ using RiskOfOptions;
 using RiskOfOptions.OptionConfigs;
 using RiskOfOptions.Options;
 using RoR2;
-using RoR2.Skills;
 using UnityEngine;
 
 namespace MioHuntress
@@ -25,7 +24,6 @@ namespace MioHuntress
 
         public static ConfigEntry<float> mioVoiceVolume { get; set; }
 
-        // SET CONFIG OPTIONS
         private static void MioVoiceVolumeSettingChanged()
         {
             // The RTPC gets the setting times 50: default 1 gives 50, the slider's 0 to 2 gives 0

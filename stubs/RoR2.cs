@@ -249,9 +249,3 @@ namespace RoR2.ContentManagement
         public static SurvivorDef[] survivorDefs = new SurvivorDef[0];
     }
 }
-
-namespace RoR2.Skills
-{
-    /// <summary>Nothing here calls it; it is here so that the plugin's "using RoR2.Skills;" compiles.</summary>
-    public class SkillDef : ScriptableObject { }
-}

@@ -385,12 +385,6 @@ namespace UnityEngine.Rendering
     public enum ShadowCastingMode { Off, On }
 }
 
-namespace UnityEngine.Events
-{
-    /// <summary>Nothing here calls it; it is here so that the plugin's "using UnityEngine.Events;" compiles.</summary>
-    public delegate void UnityAction();
-}
-
 namespace UnityEngine.AddressableAssets
 {
     /// <summary>The game's own assets are not here: each key loads a blank asset named by the key.</summary>
